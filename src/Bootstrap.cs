@@ -14,7 +14,7 @@ using System.Web.Script.Serialization;
 
 internal static class Bootstrap
 {
-    private const string Site = "https://updates.example/";
+    private static readonly string Site = System.Configuration.ConfigurationManager.AppSettings["Site"] ?? "https://updates.example/";
     private const string Catalog = "pilot.json";
     private static readonly string Cache = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
