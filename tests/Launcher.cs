@@ -9,12 +9,31 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
+// The stand-in update site, nginx with stubs/nginx.conf, for the tests of one class.
+public sealed class UpdateSite : IDisposable
+{
+    private readonly string args = "-p " + Launcher.Prefix + " -c " + Path.Combine(Launcher.Root, "stubs/nginx.conf");
+    private readonly Process nginx;
+
+    public UpdateSite()
+    {
+        Directory.CreateDirectory(Launcher.Prefix);
+        nginx = Process.Start(new ProcessStartInfo("nginx", args) { UseShellExecute = false });
+        Thread.Sleep(500);
+    }
+
+    public void Dispose()
+    {
+        Launcher.Run("nginx", args + " -s stop");
+        nginx.WaitForExit(5000);
+    }
+}
+
 // A fresh copy of the build output with its own cache, and its own folder on the stand-in site.
 internal sealed class Launcher : IDisposable
 {
     internal static readonly string Root = Path.GetFullPath(Path.Combine(Environment.CurrentDirectory, "../../../.."));
-    private static readonly string Prefix = Path.Combine(Path.GetTempPath(), "launcher-site");
-    private static Process nginx;
+    internal static readonly string Prefix = Path.Combine(Path.GetTempPath(), "launcher-site");
     internal readonly string Dir = Path.Combine(Prefix, "site", Guid.NewGuid().ToString("N"));
     internal readonly string Copy, Cache, Site;
     private readonly StringBuilder output = new StringBuilder();
@@ -22,13 +41,6 @@ internal sealed class Launcher : IDisposable
 
     internal Launcher()
     {
-        if (nginx == null) {
-            Directory.CreateDirectory(Path.Combine(Prefix, "temp"));
-            string args = "-p " + Prefix + " -c " + Path.Combine(Root, "stubs/nginx.conf");
-            nginx = Process.Start(new ProcessStartInfo("nginx", args) { UseShellExecute = false });
-            AppDomain.CurrentDomain.ProcessExit += delegate { Run("nginx", args + " -s stop"); };
-            Thread.Sleep(500);
-        }
         Copy = Path.Combine(Dir, "app");
         Cache = Path.Combine(Dir, "data/MexanizmWorkspace/EmployeeReleases");
         Directory.CreateDirectory(Copy);

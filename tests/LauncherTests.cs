@@ -9,7 +9,7 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Each test runs the built Bootstrap.exe under Xvfb and answers its dialogs as a user would.
-public class LauncherTests
+public class LauncherTests : IClassFixture<UpdateSite>
 {
     private const string Balloon = "Готова версия {0}. Нажмите, чтобы установить.";
 
@@ -136,52 +136,40 @@ public class LauncherTests
     }
 
     [Fact]
-    public void DownloadResumesAPartialFile()
+    public void DownloadIsCheckedAndResumed()
     {
         using (Launcher launcher = new Launcher()) {
             string client = launcher.Client("1.1.0");
             launcher.Publish(client, "1.1.0", 2);
-            // The site's first bytes are wrong, so only a download resumed after them matches.
             string served = Path.Combine(launcher.Dir, Path.GetFileName(client));
             byte[] data = File.ReadAllBytes(served);
-            File.WriteAllBytes(client + ".partial", data.Take(1000).ToArray());
-            Array.Clear(data, 0, 1000);
-            File.WriteAllBytes(served, data);
-            Process process = launcher.Start("--update-only");
-            Launcher.Click("Yes");
-            Assert.Equal(0, Launcher.Exit(process));
-            Assert.True(File.Exists(client));
-            Assert.False(File.Exists(client + ".partial"));
-        }
-    }
-
-    [Fact]
-    public void FailedDownloadStartsThePreviousVersion()
-    {
-        using (Launcher launcher = new Launcher()) {
-            string client = launcher.Client("1.1.0");
-            launcher.Publish(client, "1.1.0", 2);
-            string served = Path.Combine(launcher.Dir, Path.GetFileName(client));
-            long size = new FileInfo(served).Length;
             // A body longer than the signed size is cut off at that size.
             File.AppendAllText(served, "more");
             Process process = launcher.Start("--update-only");
             Launcher.Click("Yes");
             Launcher.Click("OK");
             Assert.Equal(0, Launcher.Exit(process));
-            Assert.True(new FileInfo(client + ".partial").Length <= size);
-            // A body of the signed size with another digest stays as .partial.
-            byte[] data = File.ReadAllBytes(served);
-            Array.Resize(ref data, (int)size);
-            data[size - 1] ^= 1;
+            Assert.True(new FileInfo(client + ".partial").Length <= data.Length);
+            // A body of the signed size with another digest stays as .partial, and the previous version starts.
+            data[data.Length - 1] ^= 1;
             File.WriteAllBytes(served, data);
             launcher.Start();
             Launcher.Click("Yes");
             Launcher.Click("OK");
             launcher.WaitFor(Path.Combine(launcher.Copy, "Workplace.exe"));
-            Assert.Equal(size, new FileInfo(client + ".partial").Length);
+            Assert.Equal(data.Length, new FileInfo(client + ".partial").Length);
             Assert.False(File.Exists(client));
             Assert.False(File.Exists(Path.Combine(launcher.Cache, "current.json")));
+            // A leftover .partial is resumed: the site's first bytes are wrong, so only a resumed download matches.
+            data[data.Length - 1] ^= 1;
+            File.WriteAllBytes(client + ".partial", data.Take(1000).ToArray());
+            Array.Clear(data, 0, 1000);
+            File.WriteAllBytes(served, data);
+            process = launcher.Start("--update-only");
+            Launcher.Click("Yes");
+            Assert.Equal(0, Launcher.Exit(process));
+            Assert.True(File.Exists(client));
+            Assert.False(File.Exists(client + ".partial"));
         }
     }
 
