@@ -70,7 +70,7 @@ internal sealed class Launcher : IDisposable
         }
     }
 
-    internal static string Digest(byte[] data)
+    private static string Digest(byte[] data)
     {
         using (SHA256 sha = SHA256.Create())
             return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
@@ -154,24 +154,27 @@ internal sealed class Launcher : IDisposable
         return null;
     }
 
-    internal static int Width(string name)
+    private static string Found(string name)
     {
         string line = Window(name);
         Assert.True(line != null, "no window " + name);
-        return int.Parse(Regex.Match(line, "  ([0-9]+)x").Groups[1].Value);
+        return line;
+    }
+
+    internal static int Width(string name)
+    {
+        return int.Parse(Regex.Match(Found(name), "  ([0-9]+)x").Groups[1].Value);
     }
 
     internal static void Click(string name)
     {
-        string line = Window(name);
-        Assert.True(line != null, "no window " + name);
-        Run("xdotool", "mousemove --window " + line.Split(' ')[0] + " 5 5 click 1");
+        Run("xdotool", "mousemove --window " + Found(name).Split(' ')[0] + " 5 5 click 1");
     }
 
     // Right-clicks the icon docked in trayer's panel, then picks a menu item with these keys.
     internal static void Menu(string keys)
     {
-        Run("xdotool", "mousemove --window " + Window("panel").Split(' ')[0] + " 10 12 click 3 sleep 1 key " + keys + " Return");
+        Run("xdotool", "mousemove --window " + Found("panel").Split(' ')[0] + " 10 12 click 3 sleep 1 key " + keys + " Return");
     }
 
     public void Dispose()
